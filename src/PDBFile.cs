@@ -41,13 +41,12 @@ namespace PDB {
 
 		private void LogDebugData(string indent, BinaryReader reader, int streamLength, int maxLength) {
 			// The dump covers at most maxLength bytes and no more than what remains after the
-			// current position. position counts from 0 even when the reader is partway into the
-			// stream.
+			// current position.
 			long streamLengthMax = Math.Min(maxLength, streamLength - reader.BaseStream.Position);
 			for (int position = 0; position < streamLengthMax; position += 16) {
 				long offset = reader.BaseStream.Position;
 				// The last row can be shorter than 16 bytes.
-				byte[] data = reader.ReadBytes(Math.Min(16, streamLength - position));
+				byte[] data = reader.ReadBytes((int) Math.Min(16, streamLengthMax - position));
 				// Bytes below 32 are shown as '.'. A space is added after every fourth byte so the
 				// groups line up in the 51-character column.
 				LogDebugLine("{0}0x{1:X4}  {2,-51} {3,-16}", indent, offset, string.Join(" ", data.Select((b, i) => b.ToString("X2") + (i % 4 == 3 ? " " : ""))), string.Join("", data.Select((b) => b >= 32 ? (char) b : '.')));

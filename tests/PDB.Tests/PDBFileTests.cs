@@ -65,6 +65,12 @@ namespace PDB.Tests {
 		}
 
 		[Fact]
+		public void TypeInfoDumpEndsAtTheStreamEnd() {
+			string log = Read(Msf(Bytes(0x0131CA0B, 56, 0x1000, 0x1001, 20, (short) -1, (short) -1, 4, 0x3FFFF, 0, 0, 0, 0, 0, 0, "ABCDEFGHIJKLMNOPQRST")));
+			Assert.EndsWith("  Unk13:              <0>\n  0x0038  41 42 43 44  45 46 47 48  49 4A 4B 4C  4D 4E 4F 50  ABCDEFGHIJKLMNOP\n  0x0048  51 52 53 54" + new string(' ', 41) + "QRST            ", log);
+		}
+
+		[Fact]
 		public void NamesStreamListsNamesAndNamesByOffset() {
 			string log = Read(Msf(BuildInfo("/names"), Bytes(0xEFFEEFFEu, 1, 11, "\0a.c\0b.obj\0", 4, 5, 0, 1, 5, 2)));
 			Assert.Contains("  Used space:     0x2F/47 bytes (0 difference from stream table)\n", log);
